@@ -32,9 +32,7 @@ namespace FileModule
             bool isInRoleWithAccess = false;
             try
             {
-                DirectoryInfo di = new DirectoryInfo(path);
-                DirectorySecurity acl = di.GetAccessControl();
-                AuthorizationRuleCollection rules = acl.GetAccessRules(true, true, typeof(NTAccount));
+                AuthorizationRuleCollection rules = GetAccessRules(path, true);
 
                 WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                 WindowsPrincipal principal = new WindowsPrincipal(currentUser);
@@ -81,9 +79,7 @@ namespace FileModule
             bool isInRoleWithAccess = false;
             try
             {
-                DirectoryInfo di = new DirectoryInfo(path);
-                DirectorySecurity acl = di.GetAccessControl();
-                AuthorizationRuleCollection rules = acl.GetAccessRules(true, true, typeof(NTAccount));
+                AuthorizationRuleCollection rules = GetAccessRules(path, true);
 
                 WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                 WindowsPrincipal principal = new WindowsPrincipal(currentUser);
@@ -130,6 +126,19 @@ namespace FileModule
             return isInRoleWithAccess;
         }
 
+        /// <summary>
+        /// Reads the rules of a file or folder: its ACL on Windows, elsewhere the POSIX stand-in.
+        /// </summary>
+        private static AuthorizationRuleCollection GetAccessRules(string path, bool isDirectory)
+        {
+            if (Environment.OSVersion.Platform != PlatformID.Win32NT)
+            {
+                return PosixAccessRules.GetAccessRules(path);
+            }
+            FileSystemSecurity acl = isDirectory ? (FileSystemSecurity)new DirectoryInfo(path).GetAccessControl() : File.GetAccessControl(path);
+            return acl.GetAccessRules(true, true, typeof(NTAccount));
+        }
+
         /// <summary> 文件是否存在
         /// 
         /// </summary>
@@ -149,8 +158,7 @@ namespace FileModule
             bool isInRoleWithAccess = false;
             try
             {
-                var acl = File.GetAccessControl(path);
-                AuthorizationRuleCollection rules = acl.GetAccessRules(true, true, typeof(NTAccount));
+                AuthorizationRuleCollection rules = GetAccessRules(path, false);
                 WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                 WindowsPrincipal principal = new WindowsPrincipal(currentUser);
                 foreach (AuthorizationRule rule in rules)
@@ -192,8 +200,7 @@ namespace FileModule
             bool isInRoleWithAccess = false;
             try
             {
-                var acl = File.GetAccessControl(path);
-                AuthorizationRuleCollection rules = acl.GetAccessRules(true, true, typeof(NTAccount));
+                AuthorizationRuleCollection rules = GetAccessRules(path, false);
                 WindowsIdentity currentUser = WindowsIdentity.GetCurrent();
                 WindowsPrincipal principal = new WindowsPrincipal(currentUser);
                 foreach (AuthorizationRule rule in rules)

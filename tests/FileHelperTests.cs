@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Security.AccessControl;
+using Xunit;
+
+namespace FileModule.Tests
+{
+    /// <summary>
+    /// The file and rights checks the jobs of FileModuleHelper rest on.
+    /// </summary>
+    public class FileHelperTests : IDisposable
+    {
+        private readonly string scratch = Path.Combine(Path.GetTempPath(), "FileHelperTests-" + Guid.NewGuid().ToString("N"));
+
+        public FileHelperTests()
+        {
+            Directory.CreateDirectory(scratch);
+        }
+
+        public void Dispose()
+        {
+            FileModuleHelperTests.Chmod(scratch, "-R", "u+rwx");
+            Directory.Delete(scratch, true);
+        }
+
+        [Fact]
+        public void AccessRightsAreGrantedToOwnerAndRefusedWithoutModeBits()
+        {
+            var folder = Path.Combine(scratch, "folder");
+            var file = Path.Combine(scratch, "file.txt");
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(file, "");
+
+            Assert.True(FileHelper.UserHasDirectoryAccessRights(folder, FileSystemRights.FullControl));
+            Assert.True(FileHelper.UserHasDirectoryAccessRights(folder, FileSystemRights.Read, FileSystemRights.Write));
+            Assert.True(FileHelper.UserHasFileAccessRights(file, FileSystemRights.FullControl));
+            Assert.True(FileHelper.UserHasFileAccessRights(file, FileSystemRights.Read, FileSystemRights.Write));
+
+            FileModuleHelperTests.Chmod(file, "400");
+            Assert.True(FileHelper.UserHasFileAccessRights(file, FileSystemRights.FullControl));
+            Assert.False(FileHelper.UserHasFileAccessRights(file, FileSystemRights.Read, FileSystemRights.Write));
+
+            FileModuleHelperTests.Chmod(folder, "000");
+            FileModuleHelperTests.Chmod(file, "000");
+            Assert.False(FileHelper.UserHasDirectoryAccessRights(folder, FileSystemRights.FullControl));
+            Assert.False(FileHelper.UserHasDirectoryAccessRights(folder, FileSystemRights.Read, FileSystemRights.Write));
+            Assert.False(FileHelper.UserHasFileAccessRights(file, FileSystemRights.FullControl));
+            Assert.False(FileHelper.UserHasFileAccessRights(file, FileSystemRights.Read, FileSystemRights.Write));
+        }
+
+        [Fact]
+        public void CopyDirectoryCopiesNestedFolders()
+        {
+            var source = Path.Combine(scratch, "src");
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            File.WriteAllText(Path.Combine(source, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "b");
+
+            Assert.True(FileHelper.CopyDirectory(source, Path.Combine(scratch, "dst"), false));
+
+            Assert.Equal("a", File.ReadAllText(Path.Combine(scratch, "dst", "a.txt")));
+            Assert.Equal("b", File.ReadAllText(Path.Combine(scratch, "dst", "sub", "b.txt")));
+        }
+
+        [Fact]
+        public void IsFileOccupiedWhileAnotherHandleHoldsFile()
+        {
+            var file = Path.Combine(scratch, "held.txt");
+            File.WriteAllText(file, "");
+            using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+            {
+                Assert.True(FileHelper.IsFileOccupied(file, FileAccess.Read));
+            }
+            Assert.False(FileHelper.IsFileOccupied(file, FileAccess.Read));
+        }
+
+        [Fact]
+        public void DeleteAllFilesEmptiesFolder()
+        {
+            Directory.CreateDirectory(Path.Combine(scratch, "sub"));
+            File.WriteAllText(Path.Combine(scratch, "a.txt"), "");
+            File.WriteAllText(Path.Combine(scratch, "sub", "b.txt"), "");
+
+            FileHelper.DeleteAllFiles(scratch);
+
+            Assert.Empty(Directory.GetFileSystemEntries(scratch));
+        }
+    }
+}
