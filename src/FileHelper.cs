@@ -290,7 +290,8 @@ namespace FileModule
         /// </summary>
         public static bool CopyDirectory(string SourcePath, string DestinationPath, bool overwriteexisting)
         {
-            bool ret = false;
+            // Any exception or failed sub-folder returns false. A missing source directory returns true.
+            bool ret = true;
             try
             {
                 SourcePath = SourcePath.EndsWith(@"\") ? SourcePath : SourcePath + @"\";
@@ -317,8 +318,6 @@ namespace FileModule
                             ret = false;
                     }
                 }
-                // Any exception returns false. A missing source directory still returns true.
-                ret = true;
             }
             catch (Exception ex)
             {

@@ -307,9 +307,7 @@ namespace FileModule
             {
                 return;
             }
-            // Assumes the path contains a backslash. If it does not, LastIndexOf returns -1 and
-            // Substring throws.
-            string folderpath = path.Substring(0, path.LastIndexOf('\\'));
+            string folderpath = Path.GetDirectoryName(path);
             CheckFolder(folderpath);
             if (File.Exists(path))
             {
@@ -445,9 +443,7 @@ namespace FileModule
                 if (tempfolderpath.Contains("XXX"))
                 {
                     userCode = userCode.Substring(userCode.LastIndexOf('\\') + 1);
-                    // The TempFolderName suffix is added only for "XXX" paths. Other configured
-                    // paths are scanned as given.
-                    tempfolderpath = tempfolderpath.Replace("XXX", userCode)+ "\\"+ TempFolderName;
+                    tempfolderpath = tempfolderpath.Replace("XXX", userCode);
                 }
 
                 //应用程序目录
@@ -455,6 +451,7 @@ namespace FileModule
                 {
                     tempfolderpath = AppDomain.CurrentDomain.BaseDirectory;
                 }
+                tempfolderpath = tempfolderpath + "\\" + TempFolderName;
 
                 var dirInfo = new DirectoryInfo(tempfolderpath);
 
@@ -517,10 +514,9 @@ namespace FileModule
                                     continue;
                                 }
 
-                                // Removing the folder ends its file enumeration. Later iterations
-                                // can then throw an exception that the IOException catch does not
-                                // handle.
+                                // The folder is gone, so its other files are not read.
                                 Directory.Delete(info.FullName, true);
+                                break;
                             }
                             catch (IOException)
                             {
@@ -674,7 +670,7 @@ namespace FileModule
                 if (tempfolderpath.Contains("XXX"))
                 {
                     userCode = userCode.Substring(userCode.LastIndexOf('\\') + 1);
-                    tempfolderpath = tempfolderpath.Replace("XXX", userCode) + "\\" + TempFolderName;
+                    tempfolderpath = tempfolderpath.Replace("XXX", userCode);
                 }
 
                 //应用程序目录
@@ -682,6 +678,7 @@ namespace FileModule
                 {
                     tempfolderpath = AppDomain.CurrentDomain.BaseDirectory;
                 }
+                tempfolderpath = tempfolderpath + "\\" + TempFolderName;
 
                 var dirInfo = new DirectoryInfo(tempfolderpath);
 

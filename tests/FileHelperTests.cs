@@ -63,6 +63,21 @@ namespace FileModule.Tests
         }
 
         [Fact]
+        public void CopyDirectoryFailsWhenSubFolderFails()
+        {
+            var source = Path.Combine(scratch, "src");
+            var destination = Path.Combine(scratch, "dst");
+            Directory.CreateDirectory(Path.Combine(source, "sub"));
+            File.WriteAllText(Path.Combine(source, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "b");
+            FileHelper.CopyDirectory(source, destination, false);
+            File.Delete(Path.Combine(destination, "a.txt"));
+
+            Assert.False(FileHelper.CopyDirectory(source, destination, false));
+            Assert.True(FileHelper.CopyDirectory(Path.Combine(scratch, "missing"), destination, false));
+        }
+
+        [Fact]
         public void IsFileOccupiedWhileAnotherHandleHoldsFile()
         {
             var file = Path.Combine(scratch, "held.txt");

@@ -99,6 +99,15 @@ namespace FileModule.Tests
         }
 
         [Fact]
+        public void SaveTakesFolderOfPathWithForwardSlashes()
+        {
+            helper.New("p");
+            var project = Path.Combine(scratch, "p.xjp");
+            helper.Save(project);
+            Assert.True(File.Exists(project));
+        }
+
+        [Fact]
         public void SaveAndOpenRefuseUnusableFiles()
         {
             helper.New("p");
@@ -224,6 +233,52 @@ namespace FileModule.Tests
 
             Assert.False(Directory.Exists(stale));
             Assert.True(Directory.Exists(current));
+        }
+
+        [Fact]
+        public void ClearResidualWorkSpaceGoesOnAfterDeletingWorkspace()
+        {
+            var stale = new[] { Path.Combine(TempRoot, "stale1Work"), Path.Combine(TempRoot, "stale2Work") };
+            foreach (var folder in stale)
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "x.lock"), new DateTime(2020, 1, 1).ToString() + "@x");
+                for (int i = 0; i < 20; i++)
+                {
+                    File.WriteAllText(Path.Combine(folder, i + ".txt"), "");
+                }
+            }
+
+            helper.ClearResidualWorkSpace();
+
+            Assert.DoesNotContain(stale, Directory.Exists);
+        }
+
+        [Fact]
+        public void CleanupsLookUnderTempFolderNameOfEveryEntry()
+        {
+            var plain = Path.Combine(scratch, "plain");
+            Directory.CreateDirectory(plain);
+            new FileModuleHelper(new List<string> { plain });
+            var project = Path.Combine(scratch, "p.xjp");
+            helper.Save(helper.New("p"), project);
+            helper.InitTempSave(2);
+            helper.SaveTemp(null, () => project);
+            var plainRoot = Path.Combine(plain, FileModuleHelper.TempFolderName);
+            var stale = new[] { Path.Combine(plainRoot, "staleWork"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FileModuleHelper.TempFolderName, "staleWork") };
+            foreach (var folder in stale)
+            {
+                Directory.CreateDirectory(folder);
+                File.WriteAllText(Path.Combine(folder, "x.lock"), new DateTime(2020, 1, 1).ToString() + "@x");
+            }
+            FileModuleHelper.ConfigurationTempFolders.Add("AppFolder");
+
+            helper.ClearResidualWorkSpace();
+            helper.ClearAllTimeSaveTemp();
+
+            Assert.DoesNotContain(stale, Directory.Exists);
+            Assert.True(Directory.Exists(helper.WorkPlacePath));
+            Assert.Empty(TempCopies(plainRoot));
         }
 
         [Fact]
