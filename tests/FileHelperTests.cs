@@ -48,13 +48,22 @@ namespace FileModule.Tests
             Assert.False(FileHelper.UserHasFileAccessRights(file, FileSystemRights.Read, FileSystemRights.Write));
         }
 
-        [Fact]
-        public void CopyDirectoryCopiesNestedFolders()
+        /// <summary>
+        /// src/a.txt and src/sub/b.txt under the scratch folder.
+        /// </summary>
+        private string MakeSourceTree()
         {
             var source = Path.Combine(scratch, "src");
             Directory.CreateDirectory(Path.Combine(source, "sub"));
             File.WriteAllText(Path.Combine(source, "a.txt"), "a");
             File.WriteAllText(Path.Combine(source, "sub", "b.txt"), "b");
+            return source;
+        }
+
+        [Fact]
+        public void CopyDirectoryCopiesNestedFolders()
+        {
+            var source = MakeSourceTree();
 
             Assert.True(FileHelper.CopyDirectory(source, Path.Combine(scratch, "dst"), false));
 

@@ -50,6 +50,15 @@ namespace FileModule.Tests
             return Directory.GetFiles(folder).Where(FileModuleHelper.IsTimerTempFolder).ToArray();
         }
 
+        /// <summary>
+        /// A workspace whose lock holds a boot time of another run.
+        /// </summary>
+        private static void MakeStaleWorkspace(string folder)
+        {
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "x.lock"), new DateTime(2020, 1, 1).ToString() + "@x");
+        }
+
         [Fact]
         public void NewCreatesLockedWorkspaceInFirstUsableFolder()
         {
@@ -226,8 +235,7 @@ namespace FileModule.Tests
         {
             var current = helper.New("p");
             var stale = Path.Combine(TempRoot, "staleWork");
-            Directory.CreateDirectory(stale);
-            File.WriteAllText(Path.Combine(stale, "x.lock"), new DateTime(2020, 1, 1).ToString() + "@x");
+            MakeStaleWorkspace(stale);
 
             helper.ClearResidualWorkSpace();
 
@@ -241,8 +249,7 @@ namespace FileModule.Tests
             var stale = new[] { Path.Combine(TempRoot, "stale1Work"), Path.Combine(TempRoot, "stale2Work") };
             foreach (var folder in stale)
             {
-                Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, "x.lock"), new DateTime(2020, 1, 1).ToString() + "@x");
+                MakeStaleWorkspace(folder);
                 for (int i = 0; i < 20; i++)
                 {
                     File.WriteAllText(Path.Combine(folder, i + ".txt"), "");
@@ -266,11 +273,7 @@ namespace FileModule.Tests
             helper.SaveTemp(null, () => project);
             var plainRoot = Path.Combine(plain, FileModuleHelper.TempFolderName);
             var stale = new[] { Path.Combine(plainRoot, "staleWork"), Path.Combine(AppDomain.CurrentDomain.BaseDirectory, FileModuleHelper.TempFolderName, "staleWork") };
-            foreach (var folder in stale)
-            {
-                Directory.CreateDirectory(folder);
-                File.WriteAllText(Path.Combine(folder, "x.lock"), new DateTime(2020, 1, 1).ToString() + "@x");
-            }
+            Array.ForEach(stale, MakeStaleWorkspace);
             FileModuleHelper.ConfigurationTempFolders.Add("AppFolder");
 
             helper.ClearResidualWorkSpace();
