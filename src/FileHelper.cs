@@ -23,8 +23,8 @@ namespace FileModule
         }
 
         /// <summary>
-        /// Returns true only if at least one allow rule for a role of the current user shares a bit
-        /// with accessRights and no matching deny rule comes first. Rules naming SIDs that do not
+        /// Returns true only if at least one allow rule for a role of the current user holds every
+        /// bit of accessRights and no matching deny rule comes first. Rules naming SIDs that do not
         /// map to an NTAccount are skipped.
         /// </summary>
         public static bool UserHasDirectoryAccessRights(string path,FileSystemRights accessRights)
@@ -41,9 +41,7 @@ namespace FileModule
                     var currentrule = rule as FileSystemAccessRule;
                     if (currentrule == null) continue;
 
-                    // Any overlapping bit counts, so FullControl matches a rule that grants only
-                    // Read.
-                    if ((currentrule.FileSystemRights & accessRights) > 0)
+                    if ((currentrule.FileSystemRights & accessRights) == accessRights)
                     {
                         var ntAccount = rule.IdentityReference as NTAccount;
                         if (ntAccount == null)
@@ -71,7 +69,7 @@ namespace FileModule
         }
 
         /// <summary>
-        /// Same check, but a rule counts only if it overlaps every requested right. An empty array
+        /// Same check, but a rule counts only if it holds every requested right. An empty array
         /// makes every rule match.
         /// </summary>
         public static bool UserHasDirectoryAccessRights(string path, params FileSystemRights[] accessRightses)
@@ -91,7 +89,7 @@ namespace FileModule
                     var flag = true;
                     foreach (var accessRight in accessRightses)
                     {
-                        if ((currentrule.FileSystemRights & accessRight) > 0)
+                        if ((currentrule.FileSystemRights & accessRight) == accessRight)
                         {
                             continue;
                         }
@@ -166,7 +164,7 @@ namespace FileModule
                     var currentrule = rule as FileSystemAccessRule;
                     if (currentrule == null) continue;
 
-                    if ((currentrule.FileSystemRights & accessRights) > 0)
+                    if ((currentrule.FileSystemRights & accessRights) == accessRights)
                     {
                         var ntAccount = rule.IdentityReference as NTAccount;
                         if (ntAccount == null)
@@ -211,7 +209,7 @@ namespace FileModule
                     var flag = true;
                     foreach (var accessRight in accessRightses)
                     {
-                        if ((currentrule.FileSystemRights & accessRight) > 0)
+                        if ((currentrule.FileSystemRights & accessRight) == accessRight)
                         {
                             continue;
                         }
@@ -253,8 +251,7 @@ namespace FileModule
         /// <returns>剩余空间大小 单位 Byte</returns>
         public static long GetAvailableFreeSpace(string drivername)
         {
-            // DriveInfo accepts a letter, "C" or "C:\", so callers pass the first character of a
-            // path.
+            // DriveInfo accepts a letter, "C" or "C:\", so callers pass the root of a path.
             var driveInfo = new DriveInfo(drivername);
             return driveInfo.AvailableFreeSpace;
         }
@@ -266,10 +263,9 @@ namespace FileModule
         /// </returns>
         public static DateTime GetComputerStartTime()
         {
-            // TickCount wraps to negative after about 24.9 days of uptime. Masking the sign bit
-            // keeps the value positive, so after a wrap this start time is later than the real
-            // one.
-            var i = Environment.TickCount & int.MaxValue;
+            // TickCount turns negative after about 24.9 days of uptime; read unsigned it counts on
+            // to about 49.7 days, after which this start time is later than the real one.
+            var i = (uint)Environment.TickCount;
             // Converts milliseconds to ticks by multiplying by 10000, for example 90061000 ms
             // gives 1 day, 1 h, 1 min and 1 s.
             var ts = new TimeSpan(Convert.ToInt64(Convert.ToInt64(i) * 10000));

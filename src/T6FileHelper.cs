@@ -277,9 +277,8 @@ namespace FileModule
                 {
                     continue;
                 }
-                // Uses the first character as the drive letter, so UNC or relative paths do not
-                // give a valid drive.
-                var Freesize = FileHelper.GetAvailableFreeSpace(tempfolderpath.First().ToString());
+                // DriveInfo takes no share root, so a UNC path does not give a valid drive.
+                var Freesize = FileHelper.GetAvailableFreeSpace(Path.GetPathRoot(Path.GetFullPath(tempfolderpath)));
                 if (Freesize > DefultMinAvailableSpace)
                 {
                     isFindGood = true;
@@ -327,10 +326,13 @@ namespace FileModule
                 {
                     throw new SaveFileException("该文件工程文件正在被占用，请取消占用后再试");
                 }
-
-                info.Delete();
             }
-            ZipFile.CreateFromDirectory(workPlacePath, path);
+            // Zips beside the project file first, so a failed zip leaves the saved project in place.
+            var zippath = path + ".tmp";
+            File.Delete(zippath);
+            ZipFile.CreateFromDirectory(workPlacePath, zippath);
+            File.Delete(path);
+            File.Move(zippath, path);
         }
 
         public void Save(string path)
@@ -425,8 +427,8 @@ namespace FileModule
         }
 
         /// <summary>
-        /// Deletes "Work" folders whose lock boot time differs from the current boot in day of
-        /// year, hour or minute. Workspaces from this boot session are kept.
+        /// Deletes "Work" folders whose lock boot time is a minute or more from the current boot's.
+        /// Workspaces from this boot session are kept.
         /// </summary>
         public void ClearResidualWorkSpace()
         {
@@ -507,9 +509,9 @@ namespace FileModule
                                 var filetime = DateTime.Parse(filetimesub);
                                 var runtime = FileHelper.GetComputerStartTime();
 
-                                // Comparing only to the minute tolerates the second-level jitter
-                                // in GetComputerStartTime.
-                                if (filetime.DayOfYear == runtime.DayOfYear && filetime.Hour == runtime.Hour && filetime.Minute == runtime.Minute)
+                                // Less than a minute apart is the same boot: GetComputerStartTime
+                                // can differ by a second between calls, across a minute too.
+                                if (Math.Abs((filetime - runtime).TotalMinutes) < 1)
                                 {
                                     continue;
                                 }
@@ -786,7 +788,9 @@ namespace FileModule
             try
             {
                 // Waits until the UI side sets the event, then resets it so the UI blocks while
-                // the workspace is unlocked and zipped.
+                // the workspace is unlocked and zipped. One callback at a time passes, as the
+                // event releases every waiting one.
+                Monitor.Enter(obj);
                 bstate.HmiThreadBlockingEvent.Wait();
                 bstate.HmiThreadBlockingEvent.Reset();
                 bstate.UnlockProjectAction();
@@ -824,6 +828,7 @@ namespace FileModule
             {
                 bstate.LockProjectAction();
                 bstate.HmiThreadBlockingEvent.Set();
+                Monitor.Exit(obj);
             }
         }
 

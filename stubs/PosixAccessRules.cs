@@ -14,7 +14,11 @@ namespace FileModule
     {
         /// <summary>
         /// One allow rule for the owner user from the owner bits and one for the owner group from
-        /// the group bits; a class with no bits gets no rule.
+        /// the group bits; a class with no bits gets no rule. The owner may change the mode bits,
+        /// as FullControl lets its holder change an ACL, so an owner who can read, write and enter
+        /// a folder gets FullControl. Mono shows a file's read-only attribute as its owner's
+        /// missing write bit, which Windows keeps apart from the ACL, so an owner who can read a
+        /// file gets FullControl.
         /// </summary>
         public static AuthorizationRuleCollection GetAccessRules(string path)
         {
@@ -27,12 +31,13 @@ namespace FileModule
             }
             var permissions = info.FileAccessPermissions;
             var rules = new AuthorizationRuleCollection();
-            AddRule(rules, info.OwnerUser.UserName, permissions, FileAccessPermissions.UserRead, FileAccessPermissions.UserWrite, FileAccessPermissions.UserExecute);
-            AddRule(rules, info.OwnerGroup.GroupName, permissions, FileAccessPermissions.GroupRead, FileAccessPermissions.GroupWrite, FileAccessPermissions.GroupExecute);
+            var ownerFull = info.IsDirectory ? FileAccessPermissions.UserReadWriteExecute : FileAccessPermissions.UserRead;
+            AddRule(rules, info.OwnerUser.UserName, (permissions & ownerFull) == ownerFull, permissions, FileAccessPermissions.UserRead, FileAccessPermissions.UserWrite, FileAccessPermissions.UserExecute);
+            AddRule(rules, info.OwnerGroup.GroupName, false, permissions, FileAccessPermissions.GroupRead, FileAccessPermissions.GroupWrite, FileAccessPermissions.GroupExecute);
             return rules;
         }
 
-        private static void AddRule(AuthorizationRuleCollection rules, string account, FileAccessPermissions permissions,
+        private static void AddRule(AuthorizationRuleCollection rules, string account, bool fullControl, FileAccessPermissions permissions,
             FileAccessPermissions read, FileAccessPermissions write, FileAccessPermissions execute)
         {
             FileSystemRights rights = 0;
@@ -47,6 +52,10 @@ namespace FileModule
             if ((permissions & execute) != 0)
             {
                 rights |= FileSystemRights.ExecuteFile;
+            }
+            if (fullControl)
+            {
+                rights = FileSystemRights.FullControl;
             }
             if (rights != 0)
             {

@@ -36,9 +36,13 @@ namespace FileModule.Tests
             Assert.True(FileHelper.UserHasFileAccessRights(file, FileSystemRights.FullControl));
             Assert.True(FileHelper.UserHasFileAccessRights(file, FileSystemRights.Read, FileSystemRights.Write));
 
-            FileModuleHelperTests.Chmod(file, "400");
-            Assert.True(FileHelper.UserHasFileAccessRights(file, FileSystemRights.FullControl));
+            FileModuleHelperTests.Chmod(folder, "500");
+            FileModuleHelperTests.Chmod(file, "040");
+            Assert.False(FileHelper.UserHasDirectoryAccessRights(folder, FileSystemRights.FullControl));
+            Assert.False(FileHelper.UserHasDirectoryAccessRights(folder, new[] { FileSystemRights.FullControl }));
+            Assert.False(FileHelper.UserHasFileAccessRights(file, FileSystemRights.FullControl));
             Assert.False(FileHelper.UserHasFileAccessRights(file, FileSystemRights.Read, FileSystemRights.Write));
+            Assert.True(FileHelper.UserHasFileAccessRights(file, FileSystemRights.Read));
 
             FileModuleHelperTests.Chmod(folder, "000");
             FileModuleHelperTests.Chmod(file, "000");

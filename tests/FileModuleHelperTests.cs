@@ -85,7 +85,10 @@ namespace FileModule.Tests
             var locked = Path.Combine(scratch, "locked");
             Directory.CreateDirectory(locked);
             Chmod(locked, "000");
-            new FileModuleHelper(new List<string> { Path.Combine(scratch, "missing"), locked });
+            var readOnly = Path.Combine(scratch, "readOnly");
+            Directory.CreateDirectory(readOnly);
+            Chmod(readOnly, "500");
+            new FileModuleHelper(new List<string> { Path.Combine(scratch, "missing"), locked, readOnly });
             Assert.Throws<CanNotFondAvailableTempFolderExpection>(() => helper.New("p"));
         }
 
@@ -96,6 +99,10 @@ namespace FileModule.Tests
             File.WriteAllText(Path.Combine(first, "page.txt"), "page 1");
             var project = scratch + "\\p.xjp";
             helper.Save(project);
+            using (File.Open(Path.Combine(first, "page.txt"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+            {
+                Assert.ThrowsAny<IOException>(() => helper.Save(project));
+            }
             var oldUuid = helper.Uuid;
             helper.Close();
 
