@@ -268,7 +268,7 @@ namespace FileModule
             var i = (uint)Environment.TickCount;
             // Converts milliseconds to ticks by multiplying by 10000, for example 90061000 ms
             // gives 1 day, 1 h, 1 min and 1 s.
-            var ts = new TimeSpan(Convert.ToInt64(Convert.ToInt64(i) * 10000));
+            var ts = new TimeSpan(i * TimeSpan.TicksPerMillisecond);
             // Only whole days, hours, minutes and seconds are subtracted. The leftover
             // milliseconds mean two calls can differ by a second.
             var ct = DateTime.Now.AddDays(-ts.Days);

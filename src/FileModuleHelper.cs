@@ -214,8 +214,7 @@ namespace FileModule
             string path = GetTempFolder();
             string tempfolderpath = path + "\\" + TempFolderName;
 
-            Guid guid = Guid.NewGuid();
-            var uuid = guid.ToString();
+            var uuid = Guid.NewGuid().ToString();
             var newfolder = uuid+ projectName + "Work";
             var fullname = tempfolderpath + "\\" + newfolder;
             if (Directory.Exists(fullname))
@@ -252,8 +251,7 @@ namespace FileModule
             string goodPath = string.Empty;
             foreach (var tempfolder in ConfigurationTempFolders)
             {
-                var currentPath = tempfolder;
-                var tempfolderpath = currentPath;
+                var tempfolderpath = tempfolder;
                 string userCode = WindowsIdentity.GetCurrent().Name;
                 if (tempfolderpath.Contains("XXX"))
                 {
@@ -421,7 +419,7 @@ namespace FileModule
                     DateTime startTime=FileHelper.GetComputerStartTime();
                     // Uses the current culture's DateTime format, and ClearResidualWorkSpace
                     // parses it with the same culture.
-                    sw.Write(startTime.ToString()+ "@" + uuid.ToString());
+                    sw.Write(startTime.ToString()+ "@" + uuid);
                 }
             }
         }
@@ -439,8 +437,7 @@ namespace FileModule
 
             foreach (var tempfolder in ConfigurationTempFolders)
             {
-                var currentPath = tempfolder;
-                var tempfolderpath = currentPath;
+                var tempfolderpath = tempfolder;
                 string userCode = WindowsIdentity.GetCurrent().Name;
                 if (tempfolderpath.Contains("XXX"))
                 {
@@ -666,8 +663,7 @@ namespace FileModule
 
             foreach (var tempfolder in ConfigurationTempFolders)
             {
-                var currentPath = tempfolder;
-                var tempfolderpath = currentPath;
+                var tempfolderpath = tempfolder;
                 string userCode = WindowsIdentity.GetCurrent().Name;
                 if (tempfolderpath.Contains("XXX"))
                 {
@@ -728,7 +724,6 @@ namespace FileModule
             foreach (TimeSavingMessage message in ExceptionTempSavingQueue)
             {
                 string folderPath = message.FolderName;
-                string user = WindowsIdentity.GetCurrent().Name;
                 FileInfo info = new FileInfo(folderPath);
 
                 if (!info.Exists)
@@ -800,7 +795,7 @@ namespace FileModule
                 {
                     return;
                 }
-                var projectName = Path.GetFileNameWithoutExtension(bstate.ProjectFileName.ToString());
+                var projectName = Path.GetFileNameWithoutExtension(bstate.ProjectFileName);
                 var time = DateTime.Now.ToString(ConstConfig.TempDateTimeFormat);
                 var TimeSavingFileName = "MILELIA@" + time + "@" + projectName + "@" + "BackUp";
                 if (!Directory.Exists(TimingSaveFileDirectoryPath))
