@@ -17,7 +17,7 @@ namespace FileModule
     internal struct TimeSavingMessage
     {
         public DateTime TempTime;
-        public string FolderName;
+        public string FilePath;
     }
     /// <summary>
     /// Owns one project's working folder and the lock, save, open and backup operations for it.
@@ -592,15 +592,15 @@ namespace FileModule
             }
             var message = new TimeSavingMessage();
             message.TempTime = DateTime.Now;
-            message.FolderName = TimeSavingFilePath;
+            message.FilePath = TimeSavingFilePath;
 
             //如果队列中积满，则替换队列中保存时间最早的文件，并插入当前文件。
             if (ExceptionTempSavingQueue.Count >= MaxExceptionTempCount)
             {
                 var badmessage = ExceptionTempSavingQueue.Dequeue();
-                if (File.Exists(badmessage.FolderName))
+                if (File.Exists(badmessage.FilePath))
                 {
-                    File.Delete(badmessage.FolderName);
+                    File.Delete(badmessage.FilePath);
                 }
                 ExceptionTempSavingQueue.Enqueue(message);
             }
@@ -723,20 +723,20 @@ namespace FileModule
 
             foreach (TimeSavingMessage message in ExceptionTempSavingQueue)
             {
-                string folderPath = message.FolderName;
-                FileInfo info = new FileInfo(folderPath);
+                string filePath = message.FilePath;
+                FileInfo info = new FileInfo(filePath);
 
                 if (!info.Exists)
                 {
                     continue;
                 }
-                if (!FileHelper.UserHasFileAccessRights(folderPath, FileSystemRights.FullControl))
+                if (!FileHelper.UserHasFileAccessRights(filePath, FileSystemRights.FullControl))
                 {
                     continue;
                 }
                 if (IsTimerTempFolder(info.Name))
                 {
-                    File.Delete(folderPath);
+                    File.Delete(filePath);
                 }
             }
 
