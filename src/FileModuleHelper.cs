@@ -116,7 +116,7 @@ namespace FileModule
 
         private System.Threading.Timer TimingSaveTimer;
 
-        private readonly Object obj = new object();
+        private readonly Object timingSaveLock = new object();
 
         /// <summary>
         /// 自动缓存队列容量。
@@ -785,7 +785,7 @@ namespace FileModule
                 // Waits until the UI side sets the event, then resets it so the UI blocks while
                 // the workspace is unlocked and zipped. One callback at a time passes, as the
                 // event releases every waiting one.
-                Monitor.Enter(obj);
+                Monitor.Enter(timingSaveLock);
                 bstate.HmiThreadBlockingEvent.Wait();
                 bstate.HmiThreadBlockingEvent.Reset();
                 bstate.UnlockProjectAction();
@@ -823,7 +823,7 @@ namespace FileModule
             {
                 bstate.LockProjectAction();
                 bstate.HmiThreadBlockingEvent.Set();
-                Monitor.Exit(obj);
+                Monitor.Exit(timingSaveLock);
             }
         }
 
